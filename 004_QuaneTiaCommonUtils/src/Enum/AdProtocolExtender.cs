@@ -1,0 +1,23 @@
+using System;
+
+namespace QuaneTia.CommonUtils.Enum
+{
+    public static class AdProtocolExtender
+    {
+        /// <summary>
+        /// Returns display name of protocol
+        /// </summary>
+        public static string DisplayName(this AdProtocol adp)
+        {
+            switch (adp)
+            {
+                case AdProtocol.LDAP:
+                    return "LDAP";
+                case AdProtocol.GC:
+                    return "Global Catalog";
+                default:
+                    throw new Exception("Unknown AD protocol type detected!");
+            }
+        }
+    }
+}

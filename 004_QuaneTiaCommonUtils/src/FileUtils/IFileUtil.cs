@@ -1,0 +1,7 @@
+namespace QuaneTia.CommonUtils.FileUtils
+{
+    public interface IFileUtil
+    {
+        string CombinePath(params string[] paths);
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuaneTia.CommonUtils.Interfaces
+{
+    public interface ICloneable<out TObject>
+    {
+        TObject Clone();
+    }
+}

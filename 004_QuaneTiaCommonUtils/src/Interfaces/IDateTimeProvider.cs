@@ -1,0 +1,9 @@
+using System;
+
+namespace QuaneTia.CommonUtils.Interfaces
+{
+    public interface IDateTimeProvider
+    {
+        DateTime Now { get; }
+    }
+}
