@@ -4,7 +4,6 @@ using QuaneTia.Aspects;
 using QuaneTia.Uss.ConnectorCommon.Models;
 using NLog.Common;
 using NLog.Filters;
-using PostSharp.Constraints;
 using System;
 using System.Collections.Generic;
 using System.Linq;

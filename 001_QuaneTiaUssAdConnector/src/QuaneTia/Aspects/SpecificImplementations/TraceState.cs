@@ -1,7 +1,6 @@
 using System;
 using NLog;
 using QuaneTia.Aspects.SpecificImplementations;
-using PostSharp.Reflection;
 
 namespace QuaneTia.Aspects.SpecificImplementations
 {

@@ -1,0 +1,9 @@
+namespace QuaneTia.CommonUtils.Exceptions
+{
+    /// <summary>
+    /// Marks the product's own exceptions.
+    /// </summary>
+    public interface IGeneralException
+    {
+    }
+}
