@@ -20,11 +20,11 @@ namespace QuaneTia.Uss.AdConnector
 		public new List<Dictionary<string, string[]>> LdapSearchEx(LdapConnection ldapConnection,
 															   string baseDn, string filter, SearchScope scope, Func<SearchResultAttributeCollection, bool> resultFilter,
 															   Func<string[], SearchResultEntry, Dictionary<string, string[]>> attributeResult, string[] attributes,
-															   bool pagedSearch = true, bool searchDeletedObjects = false)
+															   bool returnLinkRangeAttribute = true, bool searchDeleted = false)
 		{
 			// Hides the base method with new, so only calls made through this type get the trace;
 			// calls through an AdUtils reference skip it.
-			var retval = base.LdapSearchEx(ldapConnection, baseDn, filter, scope, resultFilter, attributeResult, attributes, pagedSearch, searchDeletedObjects);
+			var retval = base.LdapSearchEx(ldapConnection, baseDn, filter, scope, resultFilter, attributeResult, attributes, returnLinkRangeAttribute, searchDeleted);
 			// The lambda defers formatting, so the result list is only turned into a string when
 			// debug tracing asks for it.
 			Trace.Debug(() => TraceHelper.RawAdObjsToString(retval));

@@ -1,6 +1,5 @@
 using QuaneTia.CommonUtils.Constants;
 using QuaneTia.CommonUtils.String;
-using QuaneTia.CommonUtils.Utility;
 using System.DirectoryServices.Protocols;
 
 namespace QuaneTia.CommonUtils.Ad

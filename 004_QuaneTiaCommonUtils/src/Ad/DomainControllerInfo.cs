@@ -1,7 +1,6 @@
 using System;
 using QuaneTia.CommonUtils.Constants;
 using QuaneTia.CommonUtils.String;
-using QuaneTia.CommonUtils.Utility;
 using System.DirectoryServices.Protocols;
 
 namespace QuaneTia.CommonUtils.Ad
