@@ -432,10 +432,10 @@ namespace QuaneTia.Uss.AdConnector.Logging
             string result;
             switch (changeType)
             {
-                case AdObjectChangeType.Modify:
+                case AdObjectChangeType.Modified:
                     result = "modified";
                     break;
-                case AdObjectChangeType.Delete:
+                case AdObjectChangeType.Deleted:
                     result = "removed";
                     break;
                 default:
