@@ -1,8 +1,6 @@
- using QuaneTia.Uss.AdConnectorSetupTool.Exceptions;
  using QuaneTia.Uss.AdConnectorSetupTool.Model;
  using QuaneTia.Uss.AdConnectorSetupTool.Services;
  using QuaneTia.Uss.AdConnectorSetupTool.View;
- using QuaneTia.Uss.AdConnectorSetupTool.Wcf;
  using QuaneTia.Uss.ConnectorCommon.Wcf.Interface;
  using System.Collections.ObjectModel;
  using System.ComponentModel;

@@ -27,7 +27,7 @@ namespace QuaneTia.Uss.AdConnectorSetupTool.WcfInterface
         {
             // Channels are reached over a named pipe, so only a service on the same machine
             // answers.
-            _remoteInterface = _wcfWrapperClient.RegisterChannel<IAdConnectorCommunication>(Constants.WcfInterfaceUri, WcfBindingType.NamedPipe);
+            _remoteInterface = _wcfWrapperClient.RegisterChannel<IAdConnectorCommunication>(Constants.WcfInterfaceUri, WcfBindingType.NetNamedPipe);
         }
 
         private WcfDomainCollection GetDomainsHelper(string userName, bool retry)
