@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.DirectoryServices.Protocols;
 using QuaneTia.Aspects;
+using QuaneTia.Aspects.SpecificImplementations;
 using QuaneTia.CommonUtils.Ad;
 
 namespace QuaneTia.Uss.AdConnector

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using QuaneTia.Uss.AdConnector.TokenStorage;
 using QuaneTia.Uss.ConnectorCommon.Models;
+using Token = QuaneTia.Uss.AdConnector.TokenStorage.Token;
 
 namespace QuaneTia.Uss.AdConnector
 {

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using QuaneTia.CommonUtils.RegistryUtils;
-using QuaneTia.Uss.TokenGenerator;
 using Microsoft.Win32;
 
 namespace QuaneTia.Uss.AdConnector

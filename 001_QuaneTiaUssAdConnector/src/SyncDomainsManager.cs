@@ -8,12 +8,10 @@ using System.Threading;
 using QuaneTia.Aspects;
 using QuaneTia.AdConnector;
 using QuaneTia.CommonUtils.Pattern;
-using QuaneTia.Connect.ConnectorCommon;
 using QuaneTia.Uss.AdConnector.Logging;
-using QuaneTia.Uss.AdConnector.Native;
-using QuaneTia.Uss.AdConnector.Tasks;
 using QuaneTia.Uss.AdConnector.TokenStorage;
 using QuaneTia.Uss.ConnectorCommon.Models;
+using Token = QuaneTia.Uss.AdConnector.TokenStorage.Token;
 
 namespace QuaneTia.Uss.AdConnector
 {
@@ -170,12 +168,12 @@ namespace QuaneTia.Uss.AdConnector
                                 // carry-over and is left out of this run's result.
                                 foreach (var keyValuePair in (Domains ?? new Dictionary<string, DomainCollection>()).Where(d => d.Key == userName))
                                 {
-                                    domainCollections.Add(keyValuePair);
+                                    domainCollections.Add(keyValuePair.Key, keyValuePair.Value);
                                 }
 
                                 foreach (var keyValuePair in (AccountIds ?? new Dictionary<string, long>()).Where(a => a.Key == userName))
                                 {
-                                    accountIds.Add(keyValuePair);
+                                    accountIds.Add(keyValuePair.Key, keyValuePair.Value);
                                 }
                             }
                         }

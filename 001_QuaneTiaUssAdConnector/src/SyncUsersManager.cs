@@ -1,6 +1,7 @@
 using Amib.Threading;
 using QuaneTia.AdConnector;
 using QuaneTia.Aspects;
+using QuaneTia.Aspects.SpecificImplementations;
 using QuaneTia.Uss.ConnectorCommon.Models;
 using NLog.Common;
 using NLog.Filters;

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using QuaneTia.Aspects;
+using QuaneTia.Aspects.SpecificImplementations;
 using QuaneTia.Aspects.SafeRun;
-using QuaneTia.Aspects.StaticAccess;
 using QuaneTia.CommonUtils.Ad;
 using QuaneTia.CommonUtils.Enum;
 using QuaneTia.CommonUtils.Pattern;
@@ -644,9 +644,9 @@ namespace QuaneTia.Uss.AdConnector
                 // Distinguishes a remote sync that exceeded MaxSyncWaitTimeHours from other
                 // errors. The distinction is passed on in FullSyncWebRequest.
                 _fullSyncReason = _forceFullSyncOnErrorHandler.IsTimeout
-                    ? FullSyncReason.PreviousSyncTimeout : FullSyncReason.ErrorOccurred;
+                    ? FullSyncReason.PreviousSyncTimeout : FullSyncReason.PreviousSyncError;
             }
-            else if (Domain.Protocol == AdProtocol.Gc)
+            else if (Domain.Protocol == AdProtocol.GC)
             {
                 _fullSyncReason = FullSyncReason.GC;
             }
@@ -1064,7 +1064,7 @@ namespace QuaneTia.Uss.AdConnector
                 _syncStartTime = DateTime.UtcNow;
 
                 // Favor the first AD server (which is usually same with domain name) from the available DCs
-                _domainControllerUtils.ChoosePreferableDomainController(_domainData);
+                _domainControllerUtils.ChoosePreferableDomainController(_domainData, false);
                 Trace.Info(() => "Preferred DC: " + _domainData.PreferableDomainControllerData?.Fqdn);
 
                 var port = Domain.ResolvedPort;

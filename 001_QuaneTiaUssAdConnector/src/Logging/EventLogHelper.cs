@@ -162,7 +162,7 @@ namespace QuaneTia.Uss.AdConnector.Logging
         /// Collection finished and forwarding failed, hence the fixed [success] and [failed] tags
         /// on the two durations.
         /// </summary>
-        internal void SyncErrorDuringForwarding(SyncEventLogInfo eventLogInfo, string errorMsg, Exception ex, double fullSyncIntervalAfterErrorInSeconds)
+        internal void SyncErrorDuringForwarding(SyncEventLogInfo eventLogInfo, string errorMsg, Exception ex, double fullSyncIntervalAfterErrorInSeconds = 0)
         {
             string message = new EventLogFormatter.EventLogFormatter()
                 .Section(Event, s =>

@@ -1,21 +1,15 @@
 using System;
 using System.Collections.Generic;
 using QuaneTia.Aspects;
-using QuaneTia.Uss.AdConnector.DomainSyncs;
 using QuaneTia.Uss.AdConnector.TokenStorage;
 using QuaneTia.Uss.ConnectorCommon.Models;
 using QuaneTia.Uss.ConnectorCommon.Wcf.Interface;
 using PostSharp.Aspects;
 using System.ServiceModel;
-using QuaneTia.Aspects.Wcf;
-using QuaneTia.Uss.AdConnector.ExceptionHandling;
 using QuaneTia.Uss.ConnectorCommon;
 using System.Linq;
-using QuaneTia.CommonUtils.Reflector;
 using QuaneTia.CommonUtils.String;
 using QuaneTia.AdConnector;
-using QuaneTia.Uss.ConnectorCommon.Exceptions;
-using QuaneTia.Uss.ConnectorCommon.Models.RestApi;
 
 namespace QuaneTia.Uss.AdConnector.WcfInterface
 {
