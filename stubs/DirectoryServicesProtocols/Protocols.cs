@@ -7,6 +7,9 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Text;
 using NovellLdap = Novell.Directory.Ldap;
 
@@ -321,30 +324,30 @@ namespace System.DirectoryServices.Protocols
                 throw new LdapException((int)ResultCode.AuthMethodNotSupported, "The authentication method is not supported: " + _authType);
             }
             Close();
-            var connection = new NovellLdap.LdapConnection { SecureSocketLayer = SessionOptions.SecureSocketLayer };
+            _connection = new NovellLdap.LdapConnection { SecureSocketLayer = SessionOptions.SecureSocketLayer };
             try
             {
-                connection.Constraints.TimeLimit = (int)Timeout.TotalMilliseconds;
-                connection.Connect(_identifier.Servers[0], _identifier.PortNumber);
+                _connection.Constraints.TimeLimit = (int)Timeout.TotalMilliseconds;
+                _connection.Connect(_identifier.Servers[0], _identifier.PortNumber);
                 if (_authType == AuthType.Basic)
                 {
-                    connection.Bind(SessionOptions.ProtocolVersion, _credential?.UserName ?? "", _credential?.Password ?? "");
+                    _connection.Bind(SessionOptions.ProtocolVersion, _credential?.UserName ?? "", _credential?.Password ?? "");
                 }
                 else
                 {
-                    connection.Bind(SessionOptions.ProtocolVersion, "", "");
+                    _connection.Bind(SessionOptions.ProtocolVersion, "", "");
                 }
             }
             catch (NovellLdap.LdapException e)
             {
-                connection.Disconnect();
+                Close();
                 throw new LdapException(e.ResultCode, e.LdapErrorMessage ?? e.Message);
             }
             catch (Exception e)
             {
+                Close();
                 throw new LdapException((int)ResultCode.Unavailable, "The LDAP server is unavailable. " + e.Message);
             }
-            _connection = connection;
         }
 
         public DirectoryResponse SendRequest(DirectoryRequest request)
@@ -411,11 +414,20 @@ namespace System.DirectoryServices.Protocols
         {
             if (_connection != null)
             {
+                // Novell's reader thread dies with an unhandled ObjectDisposedException (ending the
+                // process) when Disconnect closes the stream under it; shutting the socket down first
+                // ends the reader on end of stream, as a server that closes the connection would.
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                var connection = typeof(NovellLdap.LdapConnection).GetField("conn", flags).GetValue(_connection);
+                var socket = (TcpClient)connection.GetType().GetField("socket", flags).GetValue(connection);
+                var reader = (Thread)connection.GetType().GetField("reader", flags).GetValue(connection);
                 try
                 {
+                    socket?.Client.Shutdown(SocketShutdown.Both);
+                    reader?.Join(Timeout);
                     _connection.Disconnect();
                 }
-                catch (NovellLdap.LdapException)
+                catch (Exception)
                 {
                 }
                 _connection = null;
