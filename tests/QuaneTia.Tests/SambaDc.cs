@@ -46,6 +46,17 @@ namespace QuaneTia.Tests
             Run(parts[0], (parts.Length > 1 ? parts[1] + " " : "") + "-x -H ldap://127.0.0.2 -D " + User + " -w " + Password, input);
         }
 
+        /// <summary>
+        /// Seeds a copy of seed.ldif under its own OU (names prefixed with it) and returns the OU's DN.
+        /// </summary>
+        public static string SeedOu(string ou)
+        {
+            Ldap("ldapadd", File.ReadAllText(Path.Combine(RepoRoot, "stubs", "samba", "seed.ldif"))
+                .Replace("OU=Staff", "OU=" + ou).Replace("ou: Staff", "ou: " + ou)
+                .Replace("sAMAccountName: ", "sAMAccountName: " + ou).Replace("userPrincipalName: ", "userPrincipalName: " + ou));
+            return "OU=" + ou + "," + BaseDn;
+        }
+
         public void Dispose()
         {
             Run("bash", Quote(Path.Combine(RepoRoot, "stubs", "samba", "stop-dc")) + " " + Quote(_folder), null);
