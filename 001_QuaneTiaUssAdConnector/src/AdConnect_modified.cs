@@ -170,7 +170,7 @@ namespace QuaneTia.Uss.AdConnector
 
         private static void OpenEvent(out bool createdNew)
         {
-            string guid = Marshal.GetTypeLibGuidForAssembly(Assembly.GetExecutingAssembly()).ToString();
+            string guid = Assembly.GetExecutingAssembly().GetCustomAttribute<GuidAttribute>().Value;
             string eventName = string.Format("Global\\{{{0}}}", guid);
 
             var securitySettings = new EventWaitHandleSecurity();

@@ -1,6 +1,7 @@
 // Stand-in for the USS connector API, the cloud server the AD Connect program talks to, which
 // can't be had here. It serves the routes RestHttpClient calls from a JSON data file, keeps its
-// state in memory and writes one line per request to stdout.
+// state in memory and writes one line per request to stdout. It also serves the update feed and
+// installer the tray asks for, from its update folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -128,8 +129,8 @@ namespace UssConnectorApi
             }
             RequestLogged?.Invoke(line + " -> " + status);
             context.Response.StatusCode = status;
-            var bytes = Encoding.UTF8.GetBytes(status == 200 ? JsonConvert.SerializeObject(reply) : "");
-            context.Response.ContentType = "application/json";
+            var bytes = reply as byte[] ?? Encoding.UTF8.GetBytes(status == 200 ? JsonConvert.SerializeObject(reply) : "");
+            context.Response.ContentType = reply is byte[] ? "application/octet-stream" : "application/json";
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }
@@ -144,6 +145,16 @@ namespace UssConnectorApi
             if (route == "POST api/v1/token")
             {
                 return IssueToken(body, response);
+            }
+            if (request.HttpMethod == "GET" && path.Length == 2 && path[0] == "update")
+            {
+                // The update feed and the installer it names, from the update folder beside the program.
+                var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update", Path.GetFileName(path[1]));
+                if (!File.Exists(file))
+                {
+                    throw new ApiError(404);
+                }
+                return File.ReadAllBytes(file);
             }
 
             var account = Authorize(request);

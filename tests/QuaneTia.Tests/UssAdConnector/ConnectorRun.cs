@@ -49,7 +49,6 @@ namespace QuaneTia.Tests.UssAdConnector
                 PhoneNumberDefaultPrefix = "+45", LdapAttributePhoneNumber = "telephoneNumber", LdapAttributeEmail = "mail"
             });
             configure?.Invoke(data);
-            Directory.CreateDirectory(TestEnvironment.Root);
             var file = Path.Combine(TestEnvironment.Root, ou + ".json");
             File.WriteAllText(file, JsonConvert.SerializeObject(data));
 

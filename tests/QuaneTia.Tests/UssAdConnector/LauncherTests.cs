@@ -57,8 +57,11 @@ namespace QuaneTia.Tests.UssAdConnector
             {
                 ConnectorRun.WaitFor(() => run.Entries(FullSyncDone).Any(), "the full sync");
 
+                // Paused, so both changes reach the same run.
+                run.Launcher.Pause(30);
                 SambaDc.Ldap("ldapmodify", "dn: CN=Jane Doe,OU=t3,DC=qt,DC=test\nchangetype: modify\nreplace: mail\nmail: jane.new@qt.test\n");
                 SambaDc.Ldap("ldapdelete", "CN=John Roe,OU=t3,DC=qt,DC=test\n");
+                run.Launcher.Resume(TimeSpan.Zero, TimeSpan.Zero);
                 ConnectorRun.WaitFor(() => run.Requests.Any(x => x.StartsWith("PUT /api/v1/adobjects/1")), "the incremental upload");
 
                 var upload = run.Requests.Single(x => x.StartsWith("PUT /api/v1/adobjects/1"));
