@@ -3,18 +3,19 @@ using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using QuaneTia.CommonUtils.Ad;
+using QuaneTia.Uss.AdConnector;
 using Xunit;
 
 namespace QuaneTia.Tests.CommonUtils
 {
     /// <summary>
-    /// AdUtils against the test DC, called the way UssAdSync calls it.
+    /// AdUtils, through the connector's AdUtilsWrapper, against the test DC, called the way UssAdSync calls it.
     /// </summary>
     [Collection("Samba DC")]
     public class AdUtilsTests : TestEnvironment
     {
         private const string Objects = "(|(objectclass=organizationalUnit)(objectclass=person)(objectclass=group))";
-        private readonly AdUtils _adUtils = new AdUtils(SambaDc.Server, null, SambaDc.User, SambaDc.Password, 389, 636, TimeSpan.FromSeconds(30));
+        private readonly AdUtilsWrapper _adUtils = new AdUtilsWrapper(SambaDc.Server, null, SambaDc.User, SambaDc.Password, 389, 636, TimeSpan.FromSeconds(30));
 
         private LdapConnection Connect()
         {
@@ -58,7 +59,7 @@ namespace QuaneTia.Tests.CommonUtils
         [Fact]
         public void WrongPasswordFailsTheBind()
         {
-            var adUtils = new AdUtils(SambaDc.Server, null, SambaDc.User, "wrong", 389, 636, TimeSpan.FromSeconds(30)) { AuthenticationType = AuthType.Basic };
+            var adUtils = new AdUtilsWrapper(SambaDc.Server, null, SambaDc.User, "wrong", 389, 636, TimeSpan.FromSeconds(30)) { AuthenticationType = AuthType.Basic };
             using (var connection = adUtils.GetLdapConnection(SambaDc.Server, 389, adUtils.Credentials, false, AuthType.Basic))
             {
                 Assert.Throws<DirectoryOperationException>(() => adUtils.LdapConnectionBind(connection));
