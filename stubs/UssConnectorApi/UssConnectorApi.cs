@@ -123,10 +123,6 @@ namespace UssConnectorApi
                 line += " " + e.Message;
             }
 
-            if (context.Response.StatusCode != 200)
-            {
-                status = context.Response.StatusCode;
-            }
             RequestLogged?.Invoke(line + " -> " + status);
             context.Response.StatusCode = status;
             var bytes = reply as byte[] ?? Encoding.UTF8.GetBytes(status == 200 ? JsonConvert.SerializeObject(reply) : "");
