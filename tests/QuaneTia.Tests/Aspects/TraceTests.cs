@@ -11,14 +11,23 @@ namespace QuaneTia.Tests.Aspects
         [Fact]
         public void TraceReachesAnNLogTarget()
         {
+            // Added to the configuration in force, so the event log target other tests rely on stays.
             var target = new MemoryTarget { Layout = "${level}|${message}" };
-            var config = new LoggingConfiguration();
-            config.AddRule(LogLevel.Info, LogLevel.Fatal, target);
+            var config = LogManager.Configuration ?? new LoggingConfiguration();
+            var rule = new LoggingRule("QuaneTia", LogLevel.Info, target);
+            config.LoggingRules.Add(rule);
             LogManager.Configuration = config;
-
-            Trace.Debug(() => "not recorded");
-            Trace.Info("sync started");
-            Trace.Error(() => "sync failed", Component.AdConnect);
+            try
+            {
+                Trace.Debug(() => "not recorded");
+                Trace.Info("sync started");
+                Trace.Error(() => "sync failed", Component.AdConnect);
+            }
+            finally
+            {
+                LogManager.Configuration.LoggingRules.Remove(rule);
+                LogManager.ReconfigExistingLoggers();
+            }
 
             Assert.Equal(2, target.Logs.Count);
             Assert.Contains("Info|", target.Logs[0]);
