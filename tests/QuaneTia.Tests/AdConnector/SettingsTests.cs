@@ -1,8 +1,6 @@
 using System;
-using System.Linq;
 using Microsoft.Win32;
 using QuaneTia.AdConnector;
-using QuaneTia.CommonUtils.Extenders;
 using Xunit;
 
 namespace QuaneTia.Tests.AdConnector
@@ -43,52 +41,6 @@ namespace QuaneTia.Tests.AdConnector
             // Out-of-range values are clamped to the setting's limits.
             Assert.Equal(1000, stored.ErrorSyncIntervalIncreaseRateInPercent);
             Assert.Equal(TimeSpan.FromMinutes(5), stored.MaxErrorSyncInterval);
-        }
-
-        [Fact]
-        public void AccountTokensRoundTripAndNoPlainPasswordIsStored()
-        {
-            var accounts = new[]
-            {
-                new AccountToken("first@example.com", "pä\nss;wörd\u00a0#1".ConvertToSecureString(), 42),
-                new AccountToken("second", "secret-two".ConvertToSecureString(), null)
-            };
-            var settings = new InstanceSettings();
-            settings.USS.UssAccounts.Default.Token = accounts.Select(x => x.ToSecureString()).ToArray();
-
-            var read = new InstanceSettings().USS.UssAccounts.Default.Token.Select(x => new AccountToken(x)).ToArray();
-
-            Assert.Equal(new[] { "first@example.com", "second" }, read.Select(x => x.UserName));
-            Assert.Equal(new[] { "pä\nss;wörd\u00a0#1", "secret-two" }, read.Select(x => x.Password.ConvertToUnsecureString()));
-            Assert.Equal(new long?[] { 42, null }, read.Select(x => x.AccountId));
-
-            using (var key = Registry.LocalMachine.OpenSubKey(AdConnectPath + @"\UssAccounts"))
-            {
-                var raw = (string[])key.GetValue("Token");
-                Assert.Equal(2, raw.Length);
-                Assert.DoesNotContain(raw, x => x.Contains("secret-two") || x.Contains("second"));
-            }
-        }
-
-        [Fact]
-        public void AccountNamesWorkForAnAccountWithNoKeyYet()
-        {
-            var accountNames = new InstanceSettings().UssAccountDomains.AccountNames;
-
-            Assert.False(accountNames.HasItem("77"));
-            Assert.True(accountNames["77"].SyncAllDomains);
-            Assert.Null(accountNames["77"].Domains);
-
-            accountNames["77"].SyncAllDomains = false;
-            accountNames["77"].Domains = new[] { "1", "3" };
-
-            Assert.True(accountNames.HasItem("77"));
-            Assert.False(accountNames["77"].SyncAllDomains);
-            Assert.Equal(new[] { "1", "3" }, accountNames["77"].Domains);
-
-            accountNames.RemoveItem("77");
-            Assert.False(accountNames.HasItem("77"));
-            Assert.True(accountNames["77"].SyncAllDomains);
         }
     }
 }

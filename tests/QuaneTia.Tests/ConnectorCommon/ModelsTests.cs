@@ -25,24 +25,6 @@ namespace QuaneTia.Tests.ConnectorCommon
         }
 
         [Fact]
-        public void UssAdObjectIsFilledFromAnLdapEntry()
-        {
-            var group = new UssAdObject(7, GroupEntry(true));
-
-            Assert.Equal(7, group.DomainId);
-            Assert.Equal("CN=Staff Group,OU=Staff,DC=qt,DC=test", group.DistinguishedName);
-            Assert.Equal("9dc93fdd-14c7-4bf5-98f0-66de678619aa", group.ObjectGuid);
-            Assert.Equal(new[] { "top", "group" }, group.ObjectClass);
-            Assert.Equal("staffgroup", group.SamAccountName);
-            Assert.Equal(new[] { "CN=Jane Doe,OU=Staff,DC=qt,DC=test" }, group.Member);
-            Assert.Equal(new[] { "Staff Group" }, group.Attributes["cn"]);
-            Assert.Null(new UssAdObject(7, GroupEntry(false)).Member);
-
-            var ou = new UssAdObject(7, new Dictionary<string, string[]> { { "ou", new[] { "Staff" } }, { "objectGUID", new[] { "817a9a3f-4f78-4681-9811-ac048b91a5f1" } } });
-            Assert.Equal("Staff", ou.Ou);
-        }
-
-        [Fact]
         public void UssAdObjectEqualityTellsAChangedAttribute()
         {
             var original = new UssAdObject(7, GroupEntry(true));

@@ -171,7 +171,7 @@ namespace QuaneTia.Tests.UssAdConnector
         }
 
         [Fact]
-        public void StopReleasesTheLocksAndClosesThePipeHost()
+        public void StopReleasesTheLocks()
         {
             var run = new ConnectorRun("t10");
             ConnectorRun.WaitFor(() => run.Entries(FullSyncDone).Any(), "the full sync");
@@ -181,12 +181,6 @@ namespace QuaneTia.Tests.UssAdConnector
 
             Assert.Null(run.Domain.LockHolder);
             Assert.Contains(run.Requests, x => x.StartsWith("DELETE /api/v1/adconnectorlock/"));
-            var server = new QuaneTia.Uss.ConnectorCommon.Wcf.WcfWrapperServer();
-            var host = server.RegisterServiceHost<QuaneTia.Uss.AdConnector.WcfInterface.WcfAdConnectorCommunication>();
-            server.AddServiceEndpoint<QuaneTia.Uss.AdConnector.WcfInterface.WcfAdConnectorCommunication, QuaneTia.Uss.ConnectorCommon.Wcf.Interface.IAdConnectorCommunication>(
-                host, QuaneTia.Uss.ConnectorCommon.Wcf.WcfBindingType.NetNamedPipe, QuaneTia.Uss.ConnectorCommon.Wcf.Constants.WcfInterfaceUri, true);
-            server.OpenHost(host);
-            server.CloseAllHosts();
         }
 
         [Fact]

@@ -112,18 +112,14 @@ namespace QuaneTia.Tests.UssAdConnector
             Assert.Empty(cache.GetChangedObjects(new[] { User("8e0d8e1c-0000-0000-0000-000000000001", email: "b@qt.test") }));
         }
 
-        private class Machine : IMachineIdentifier
-        {
-            public string GetFingerprint() => "this-machine";
-        }
-
         [Fact]
         public void DomainFilterNeedsTheApiAndTheRegistryToAllowADomain()
         {
             var settings = new InstanceSettings().UssAccountDomains;
-            var filter = new DomainFilter(new Machine(), settings);
+            var machine = new MachineIdentifier();
+            var filter = new DomainFilter(machine, settings);
             var syncInfo = new DomainSyncInfoCollection { AccountId = "7", AccountName = "Account" };
-            foreach (var connector in new[] { null, "this-machine", "other-machine" })
+            foreach (var connector in new[] { null, machine.GetFingerprint(), "other-machine" })
             {
                 syncInfo.Domains.Add(new DomainSyncInfo { Domain = new Domain { DomainId = syncInfo.Domains.Count + 1, DnsName = "d" + (syncInfo.Domains.Count + 1) }, ConnectorId = connector });
             }
@@ -214,7 +210,7 @@ namespace QuaneTia.Tests.UssAdConnector
         private static RestHttpClient Client(string prefix, int attempts)
         {
             var settings = new InstanceSettings().USS;
-            return new RestHttpClient(new Uri(prefix), new TokenStore(settings), settings, new Machine(), TimeSpan.FromSeconds(10), attempts);
+            return new RestHttpClient(new Uri(prefix), new TokenStore(settings), settings, new MachineIdentifier(), TimeSpan.FromSeconds(10), attempts);
         }
 
         [Fact]
