@@ -29,7 +29,7 @@ namespace QuaneTia.Tests.UssAdConnector
 
         public ConnectorRun(string ou, Action<ApiData> configure = null, string storedPassword = UssPassword, Action beforeStart = null)
         {
-            BaseDn = SambaDc.SeedOu(ou);
+            var baseDn = SambaDc.SeedOu(ou);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\QUANETIA\USS\AdConnect", false);
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\QUANETIA\USS\AdConnect"))
             {
@@ -45,21 +45,21 @@ namespace QuaneTia.Tests.UssAdConnector
             });
             data.Accounts[0].Domains.Add(new ApiDomain
             {
-                DomainId = 1, DnsName = "qt.test", Server = SambaDc.Server, User = SambaDc.User, Password = SambaDc.Password, BaseDn = BaseDn,
+                DomainId = 1, DnsName = "qt.test", Server = SambaDc.Server, User = SambaDc.User, Password = SambaDc.Password, BaseDn = baseDn,
                 PhoneNumberDefaultPrefix = "+45", LdapAttributePhoneNumber = "telephoneNumber", LdapAttributeEmail = "mail"
             });
             configure?.Invoke(data);
             var file = Path.Combine(TestEnvironment.Root, ou + ".json");
             File.WriteAllText(file, JsonConvert.SerializeObject(data));
 
-            Prefix = "http://127.0.0.1:" + Interlocked.Increment(ref _nextPort) + "/";
-            Api = new UssConnectorApiServer(file, Prefix);
+            var prefix = "http://127.0.0.1:" + Interlocked.Increment(ref _nextPort) + "/";
+            Api = new UssConnectorApiServer(file, prefix);
             Api.RequestLogged += line => { lock (_requests) _requests.Add(line); };
             Api.Start();
 
             new InstanceSettings().USS.UssAccounts.Default.Token = new[] { new AccountToken(UssUser, storedPassword.ConvertToSecureString(), null).ToSecureString() };
             beforeStart?.Invoke();
-            Launcher = new AdConnectorLauncher(new InstanceSettings(), Prefix);
+            Launcher = new AdConnectorLauncher(new InstanceSettings(), prefix);
             // Mono keeps a closed named mutex until its owner thread ends, so Start runs on a thread
             // of its own and the next run's single-instance check finds the name free again.
             Exception failure = null;
@@ -82,12 +82,9 @@ namespace QuaneTia.Tests.UssAdConnector
             }
         }
 
-        public string Prefix { get; }
-        public string BaseDn { get; }
         public UssConnectorApiServer Api { get; }
         public AdConnectorLauncher Launcher { get; }
-        public ApiAccount Account => Api.Data.Accounts[0];
-        public ApiDomain Domain => Account.Domains[0];
+        public ApiDomain Domain => Api.Data.Accounts[0].Domains[0];
 
         public List<string> Requests
         {
