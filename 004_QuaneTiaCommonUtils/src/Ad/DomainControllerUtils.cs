@@ -45,7 +45,8 @@ namespace QuaneTia.CommonUtils.Ad
                 return;
             }
 
-            bool isValid = (domainData.PreferableDomainControllerData == null);
+            bool isValid = (domainData.PreferableDomainControllerData == null) ||
+                           !domainData.Any(x => x.Equals(domainData.PreferableDomainControllerData));
             foreach (IDomainControllerData data in domainData.OrderBy(x => x.ConnectionTime))
             {
                 if (isValid)

@@ -1,8 +1,8 @@
 using System.Security.Cryptography;
 using QuaneTia.CommonUtils.Stream;
 using QuaneTia.CommonUtils.String;
-using System.Text;
 using System;
+using System.Linq;
 
 namespace QuaneTia.CommonUtils.Crypto
 {
@@ -16,10 +16,19 @@ namespace QuaneTia.CommonUtils.Crypto
 
         private const int AesKeySize = 256;
 
+        private const int SaltSize = 16;
+
+        private const int IvSize = 16;
+
+        private const int MacSize = 32;
+
         public static byte[] RandomBytes(int size)
         {
             var result = new byte[size];
-            new RNGCryptoServiceProvider().GetBytes(result);
+            using (var random = new RNGCryptoServiceProvider())
+            {
+                random.GetBytes(result);
+            }
             return result;
         }
 
@@ -33,10 +42,12 @@ namespace QuaneTia.CommonUtils.Crypto
             };
         }
 
-        public static SymmetricAlgorithm CreateSymmetricProvider(string password)
+        /// <summary>
+        /// Derives the AES key, and the key that authenticates the encrypted data, from the
+        /// password and the salt.
+        /// </summary>
+        public static SymmetricAlgorithm CreateSymmetricProvider(string password, byte[] salt, byte[] iv, out byte[] macKey)
         {
-            var salt = "SALT_PLACEHOLDER".StringToUnicodeBytes();
-            var iv = Encoding.ASCII.GetBytes("IV_PLACEHOLDER16");
             var pass = password.StringToUnicodeBytes();
 
             var provider = GetAESProvider();
@@ -44,9 +55,14 @@ namespace QuaneTia.CommonUtils.Crypto
 
             provider.Key = rfc.GetBytes(AesKeySize / 8);
             provider.IV = iv;
+            macKey = rfc.GetBytes(MacSize);
             return provider;
         }
 
+        /// <summary>
+        /// The result holds a new random salt and IV, the encrypted data, and an HMAC-SHA256 of
+        /// all three.
+        /// </summary>
         public static string EncryptString(string data, string password)
         {
             if (data.IsNullOrEmpty())
@@ -55,10 +71,14 @@ namespace QuaneTia.CommonUtils.Crypto
             }
 
             var uData = data.StringToUnicodeBytes();
+            var salt = RandomBytes(SaltSize);
+            var iv = RandomBytes(IvSize);
 
-            using (var provider = CreateSymmetricProvider(password))
+            using (var provider = CreateSymmetricProvider(password, salt, iv, out var macKey))
+            using (var hmac = new HMACSHA256(macKey))
             {
-                return EncryptData(uData, provider).BytesToString();
+                var message = salt.Combine(iv).Combine(EncryptData(uData, provider));
+                return message.Combine(hmac.ComputeHash(message)).BytesToString();
             }
         }
 
@@ -70,13 +90,35 @@ namespace QuaneTia.CommonUtils.Crypto
             }
         }
 
+        /// <summary>
+        /// Throws CryptographicException when the data was altered or the password is wrong.
+        /// </summary>
         public static string DecryptString(string data, string password)
         {
             var bytes = data.StringToBytes();
-
-            using (var provider = CreateSymmetricProvider(password))
+            var message = bytes.Take(bytes.Length - MacSize).ToArray();
+            if (message.Length < SaltSize + IvSize)
             {
-                return Decrypt(bytes, provider).UnicodeBytesToString();
+                throw new CryptographicException("The encrypted data is too short.");
+            }
+
+            using (var provider = CreateSymmetricProvider(password, message.Take(SaltSize).ToArray(),
+                message.Skip(SaltSize).Take(IvSize).ToArray(), out var macKey))
+            using (var hmac = new HMACSHA256(macKey))
+            {
+                // Every byte is compared, so the time taken tells nothing of where they differ.
+                var mac = hmac.ComputeHash(message);
+                var difference = 0;
+                for (var i = 0; i < MacSize; i++)
+                {
+                    difference |= mac[i] ^ bytes[message.Length + i];
+                }
+                if (difference != 0)
+                {
+                    throw new CryptographicException("The encrypted data is not authentic.");
+                }
+
+                return Decrypt(message.Skip(SaltSize + IvSize).ToArray(), provider).UnicodeBytesToString();
             }
         }
 

@@ -9,14 +9,18 @@ namespace QuaneTia.CommonUtils.Crypto
         private static readonly byte[] Key = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_24_BYTES");
         private static readonly byte[] Vector = Encoding.ASCII.GetBytes("IV_PLACE");
         private static readonly TripleDESCryptoServiceProvider Tdes = new TripleDESCryptoServiceProvider();
-        private static readonly ICryptoTransform Encryptor = Tdes.CreateEncryptor(Key, Vector);
+        // A new transform each time: a transform keeps state between calls and isn't thread-safe.
+        private static ICryptoTransform Encryptor => Tdes.CreateEncryptor(Key, Vector);
         private static readonly UnicodeEncoding Encoder = new UnicodeEncoding();
 
         public static string Encrypt(string text)
         {
             text = string.Format("{0:D5}", CheckSum(text)) + text;
             var buffer = Encoder.GetBytes(text);
-            return Encryptor.TransformFinalBlock(buffer, 0, buffer.Length).BytesToHexString();
+            using (var encryptor = Encryptor)
+            {
+                return encryptor.TransformFinalBlock(buffer, 0, buffer.Length).BytesToHexString();
+            }
         }
 
         public static string EncryptCredentials(string login, string password)

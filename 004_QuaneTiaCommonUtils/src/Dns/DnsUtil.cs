@@ -61,15 +61,25 @@ namespace QuaneTia.CommonUtils.Dns
                 bool resolvedFromCache;
                 lock (this._lock)
                 {
-                    resolvedFromCache = this._cache.TryGetValue(hostOrIpAddress, out resolvedHost);
+                    // Test processes keep no cache.
+                    resolvedFromCache = this._cache?.TryGetValue(hostOrIpAddress, out resolvedHost) == true;
                 }
 
                 if (!resolvedFromCache)
                 {
+                    // A failed lookup is not cached, so a later call tries again.
                     resolvedHost = this.TryResolveFullyQualifiedDomainName(hostOrIpAddress);
+                    if (resolvedHost == null)
+                    {
+                        resolvedHost = hostOrIpAddress;
+                        return false;
+                    }
                     lock (this._lock)
                     {
-                        this._cache[hostOrIpAddress] = resolvedHost;
+                        if (this._cache != null)
+                        {
+                            this._cache[hostOrIpAddress] = resolvedHost;
+                        }
                     }
                 }
 
@@ -82,15 +92,18 @@ namespace QuaneTia.CommonUtils.Dns
 
         #region ### Private ###
 
+        /// <summary>
+        /// Returns null when the lookup fails.
+        /// </summary>
         private string TryResolveFullyQualifiedDomainName(string hostOrIpAddress)
         {
-            var result = hostOrIpAddress;
+            string result = null;
             try
             {
                 result = System.Net.Dns.GetHostEntry(hostOrIpAddress).HostName;
             }
             catch (Exception) { }
-            return result.ToLower();
+            return result?.ToLower();
         }
 
         private void RefreshLocalHost()
