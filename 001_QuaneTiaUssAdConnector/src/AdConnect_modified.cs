@@ -326,10 +326,9 @@ namespace QuaneTia.Uss.AdConnector
                     serverUrl;
                 AutoUpdaterDotNET.AutoUpdater.UpdateMode = AutoUpdaterDotNET.Mode.ForcedDownload;
                 AutoUpdaterDotNET.AutoUpdater.DownloadPath = Path.GetTempPath();
-                AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent += () =>
-                {
-                    Exit(null, null);
-                };
+                // Removed first, so clicking Update again doesn't add the handler twice.
+                AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent -= ApplicationExit;
+                AutoUpdaterDotNET.AutoUpdater.ApplicationExitEvent += ApplicationExit;
 
                 bool hideNoUpdate = (sender == null);
 
@@ -516,6 +515,11 @@ namespace QuaneTia.Uss.AdConnector
                     $"About", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 _showAbout = false;
             }
+        }
+
+        private void ApplicationExit()
+        {
+            Exit(null, null);
         }
 
         public void Exit(object sender, EventArgs e)

@@ -169,15 +169,14 @@ namespace QuaneTia.Uss.AdConnector
             _wcfServer.AddServiceEndpoint<WcfInterface.WcfAdConnectorCommunication, ConnectorCommon.Wcf.Interface.IAdConnectorCommunication>(wcfPipeServiceHost,
                 WcfBindingType.NetNamedPipe, ConnectorCommon.Wcf.Constants.WcfInterfaceUri, controlCredentials: true);
 
-            _wcfServer.OpenHost(wcfPipeServiceHost);
-
-
-            // The pipe host is opened before these static dependencies are assigned, so a call
-            // arriving in between sees whatever values the statics held before.
+            // The static dependencies are assigned before the pipe host opens, so the first call
+            // already sees this start's managers and clients.
             WcfInterface.WcfAdConnectorCommunication.SyncDomainsManager = syncDomainsManager;
             WcfInterface.WcfAdConnectorCommunication.RestHttpClient = restHttpClient;
             WcfInterface.WcfAdConnectorCommunication.MachineIdentifier = machineIdentifier;
             WcfInterface.WcfAdConnectorCommunication.TokenStore = tokenStore;
+
+            _wcfServer.OpenHost(wcfPipeServiceHost);
         }
         #endregion
     }

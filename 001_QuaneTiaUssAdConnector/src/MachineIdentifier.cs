@@ -55,7 +55,11 @@ namespace QuaneTia.Uss.AdConnector
             const string keyValuesDelimeter = "_";
 
             // Дата-время установки ОС
-            var installTime = Registry.LocalMachine.OpenSubKey(RegistryPath)?.GetValue("InstallTime", 0);
+            object installTime;
+            using (var key = Registry.LocalMachine.OpenSubKey(RegistryPath))
+            {
+                installTime = key?.GetValue("InstallTime", 0);
+            }
 
             // The format yields ProductId_InstallDate_InstallTime. Changing the order, the
             // delimiter or any part gives every machine a different fingerprint. A missing

@@ -84,16 +84,20 @@ namespace QuaneTia.Uss.AdConnector
         public void DoSyncDomains(object stateInfo, out bool hasSynchronized)
         {
             hasSynchronized = false;
-            try
+            // A timer callback can fire while the previous run is still busy, so an overlapping
+            // run returns without syncing. The flag is tested and set under the lock, so two
+            // callers can't both pass, and only the run that set it clears it.
+            lock (_lockObject)
             {
-                // A timer callback can fire while the previous run is still busy, so an
-                // overlapping run returns without syncing.
                 if (_inProgress)
                 {
                     return;
                 }
                 // Avoid timer reentry
                 _inProgress = true;
+            }
+            try
+            {
                 Initialize();
                 var stageStartTimestamp = DateTime.UtcNow;
                 SecureString[] token = _settings.UssAccounts.Default.Token;
@@ -107,6 +111,11 @@ namespace QuaneTia.Uss.AdConnector
                     foreach (AccountToken token1 in accountTokens)
                     {
                         string userName = token1.UserName;
+                        // An account stored twice under one user name is fetched once.
+                        if (domainCollections.ContainsKey(userName))
+                        {
+                            continue;
+                        }
                         Token sessionToken = _restHttpClient.Authenticate(userName);
 
                         if (sessionToken != null)

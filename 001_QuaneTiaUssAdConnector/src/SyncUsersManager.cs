@@ -220,6 +220,11 @@ namespace QuaneTia.Uss.AdConnector
                         _delayedSyncDomains.Dequeue();
                         _smartThreadPool.QueueWorkItem(currentSync.Sync);
                     }
+                    else
+                    {
+                        // No free thread: the rest wait for the next tick.
+                        break;
+                    }
                 }
                 else
                 {

@@ -91,6 +91,28 @@ namespace QuaneTia.Tests.UssAdConnector
         }
 
         [Fact]
+        public void SyncsGoOnWhenTheOnlySyncThreadWasBusy()
+        {
+            Action oneThread = () =>
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\QUANETIA\USS\AdConnect"))
+                {
+                    key.SetValue("MaxNumberOfSyncThreads", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                }
+            };
+
+            using (var run = new ConnectorRun("t12", beforeStart: oneThread))
+            {
+                // The full sync's upload is held back, so the ticks meanwhile find the thread busy
+                // and delay the domain.
+                run.Api.RequestLogged += line => System.Threading.Thread.Sleep(line.StartsWith("POST /api/v1/adobjects") ? 5000 : 0);
+                ConnectorRun.WaitFor(() => run.Entries(FullSyncDone).Any(), "the full sync");
+                var entries = run.Entries().Count;
+                ConnectorRun.WaitFor(() => run.Entries().Skip(entries).Any(x => x.Contains("Outcome: No changes")), "a run after the full sync", 30);
+            }
+        }
+
+        [Fact]
         public void DomainLockedByAnotherConnectorIsDisabled()
         {
             using (var run = new ConnectorRun("t5"))
