@@ -107,8 +107,8 @@ namespace QuaneTia.Uss.AdConnectorSetupTool.View
                 }
             }
 
-            // This assumes an entry for _accountId already exists; GetSyncAllDomains and
-            // GetDomainsToBeSynced allow it to be null, but here a null entry would throw.
+            // The indexer builds the entry for any account id, so an account with no stored
+            // domain settings yet gets its entry here.
             _settings.UssAccountDomains.AccountNames[_accountId].SyncAllDomains = chbSyncAllDomains.IsChecked ?? false;
 
             // The checked domains are stored even when syncing all, so the selection survives

@@ -35,9 +35,8 @@ namespace QuaneTia.Uss.AdConnectorSetupTool.WcfInterface
             try
             {
                 var result = _remoteInterface.GetDomains(userName);
-                // The null check covers a null result, but a result whose Domains is null would
-                // still throw here and trigger the reconnect path.
-                Trace.Debug(() => "Got domains from WCF: " + result?.Domains.Select(x => x.Name).Flatten(","));
+                // A null result and a null domain list both log as empty.
+                Trace.Debug(() => "Got domains from WCF: " + result?.Domains?.Select(x => x.Name).Flatten(","));
                 return result;
             }
             catch (Exception ex)
