@@ -26,11 +26,11 @@ namespace QuaneTia.Uss.AdConnector
 
         public static string UssObjectsToString(UssAdObject[] ussAdObjects)
         {
-            string rezult = $"Number of objects: {ussAdObjects.Length}{Environment.NewLine}";
+            string result = $"Number of objects: {ussAdObjects.Length}{Environment.NewLine}";
 
             foreach (UssAdObject ussAdObject in ussAdObjects)
             {
-                rezult += $"Dn:{ussAdObject.DistinguishedName}"
+                result += $"Dn:{ussAdObject.DistinguishedName}"
                           + $"|Guid:{ussAdObject.ObjectGuid}"
                           + $"|Ou:{ussAdObject.Ou}"
                           + $"|Sam:{ussAdObject.SamAccountName}"
@@ -40,15 +40,15 @@ namespace QuaneTia.Uss.AdConnector
                           + $"{Environment.NewLine}";
             }
 
-            return rezult;
+            return result;
         }
 
         public static string RawAdObjsToString(List<Dictionary<string, string[]>> rawObjs)
         {
-            string rezult = $"Number of objects in list: {rawObjs.Count}";
+            string result = $"Number of objects in list: {rawObjs.Count}";
             if (rawObjs.Count > 0)
             {
-                rezult += $"{Environment.NewLine}{Separator}";
+                result += $"{Environment.NewLine}{Separator}";
 
                 foreach (Dictionary<string, string[]> dictSourceData in rawObjs)
                 {
@@ -57,49 +57,49 @@ namespace QuaneTia.Uss.AdConnector
                     {
                         dataBuilder.Add($"{objPropsAndValues.Key}: " + $"{objPropsAndValues.Value?.Flatten(',')} ");
                     }
-                    rezult += $"{dataBuilder.Flatten("| ")}{Environment.NewLine}";
+                    result += $"{dataBuilder.Flatten("| ")}{Environment.NewLine}";
                 }
 
-                rezult += Separator;
+                result += Separator;
             }
 
-            return rezult;
+            return result;
         }
 
         public static string DomainCollectionToString(DomainSyncInfoCollection domainCollection)
         {
-            string rezult = $"Number of domains in collection: {domainCollection.Domains.Count}{Environment.NewLine}";
-            rezult += $"Account Name: {domainCollection.AccountName}{Environment.NewLine}";
-            rezult += $"Sync interval: {domainCollection.DomainsSyncInterval.TotalMinutes} minutes";
+            string result = $"Number of domains in collection: {domainCollection.Domains.Count}{Environment.NewLine}";
+            result += $"Account Name: {domainCollection.AccountName}{Environment.NewLine}";
+            result += $"Sync interval: {domainCollection.DomainsSyncInterval.TotalMinutes} minutes";
 
             if (domainCollection.Domains.Count > 0)
             {
-                rezult += $"{Environment.NewLine}{Separator}";
+                result += $"{Environment.NewLine}{Separator}";
 
                 foreach (DomainSyncInfo domainSyncInfo in domainCollection.Domains)
                 {
-                    rezult += DomainToString(domainSyncInfo.Domain);
-                    rezult += Separator;
+                    result += DomainToString(domainSyncInfo.Domain);
+                    result += Separator;
                 }
             }
 
-            return rezult;
+            return result;
         }
 
         public static string DomainToString(Domain domain)
         {
-            string rezult = "";
+            string result = "";
             PropertyInfo[] domainProps = domain.GetType().GetProperties();
             foreach (PropertyInfo domainProp in domainProps)
             {
                 if (domainProp.CanRead && domainProp.Name.ToLower() != "password")
                 {
-                    rezult += $"{domainProp.Name}: {domainProp.GetValue(domain, null)}";
-                    rezult += Environment.NewLine;
+                    result += $"{domainProp.Name}: {domainProp.GetValue(domain, null)}";
+                    result += Environment.NewLine;
                 }
             }
 
-            return rezult;
+            return result;
         }
 
         public static string SyncStatusToString(SyncStatus syncStatus)
@@ -127,17 +127,17 @@ namespace QuaneTia.Uss.AdConnector
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
 
-                    var _trayAppContext = new TrayApplicationContext(isNew, isFail);
+                    var trayAppContext = new TrayApplicationContext(isNew, isFail);
 
                     Thread thrWait = new Thread(delegate()
                     {
                         ExitEvent.WaitOne();
-                        _trayAppContext.Exit(null, null);
+                        trayAppContext.Exit(null, null);
                     });
 
                     thrWait.Start();
 
-                    Application.Run(_trayAppContext);
+                    Application.Run(trayAppContext);
 
                     ExitEvent.Set();
                     ExitEvent.Close();
@@ -263,7 +263,7 @@ namespace QuaneTia.Uss.AdConnector
         private void SubscribeCheckForUpdate(bool hideNoUpdate)
         {
             AutoUpdaterDotNET.AutoUpdater.CheckForUpdateEventHandler updateEvent = null;
-            updateEvent = _1 => AutoUpdaterOnCheckForUpdateEvent(_1, hideNoUpdate, ref updateEvent);
+            updateEvent = args => AutoUpdaterOnCheckForUpdateEvent(args, hideNoUpdate, ref updateEvent);
 
             AutoUpdaterDotNET.AutoUpdater.CheckForUpdateEvent += updateEvent;
         }
@@ -271,7 +271,7 @@ namespace QuaneTia.Uss.AdConnector
         private void StartTimer(string updateUrl, bool hideNoUpdate)
         {
             #region updateTimer
-            double updateInterval = TimeSpan.FromHours(1).TotalMilliseconds;
+            double updateInterval = TimeSpan.FromHours(HardcodedSettings.USS_CONNECTOR_UPDATE_INTERVAL_HOURS).TotalMilliseconds;
             double updateMinutes;
             if (double.TryParse((ConfigurationManager.AppSettings["UpdateCheckIntervalMinutes"] ?? "60"), out updateMinutes)
                 && updateMinutes > 0)

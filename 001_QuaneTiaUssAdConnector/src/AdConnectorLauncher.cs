@@ -141,9 +141,9 @@ namespace QuaneTia.Uss.AdConnector
             // A second client just for the pipe endpoint, with a 10 second timeout and 1 attempt,
             // so control calls return quickly instead of waiting on the 120 second, 3 attempt
             // client used by the sync managers.
-            var httpClientWccf = new RestHttpClient(new Uri(_ussConnectorApiUrl), _tokenStore, _settings.USS, _machineIdentifier, TimeSpan.FromSeconds(10), 1);
+            var httpClientWcf = new RestHttpClient(new Uri(_ussConnectorApiUrl), _tokenStore, _settings.USS, _machineIdentifier, TimeSpan.FromSeconds(10), 1);
 
-            StartWcfServerConnections(httpClientWccf, _syncDomainsManager, _machineIdentifier, _tokenStore);
+            StartWcfServerConnections(httpClientWcf, _syncDomainsManager, _machineIdentifier, _tokenStore);
             
             _syncUsersManager = new SyncUsersManager(_httpClient, _settings.USS, _syncDomainsManager);
             // Zero due times start domain and user sync at once on service start.

@@ -11,24 +11,16 @@ namespace QuaneTia.Uss.AdConnector
 
         public List<UssAdObject> GetChangedObjects(IEnumerable<UssAdObject> adObjects)
         {
-            List<UssAdObject> result;
-
             // ToList runs the filter at once, so every object is cached before this returns.
-            result = adObjects
+            return adObjects
                 .Where(ShouldSendChanges)
                 .ToList();
-
-            return result;
         }
 
         public List<UssAdObject> GetCached(IEnumerable<UssAdObject> adObjects)
         {
-            List<UssAdObject> returnValue;
-
             // Only reads the cache and never adds to it.
-            returnValue = adObjects.Where(x => GetObject(x) != null).ToList();
-
-            return returnValue;
+            return adObjects.Where(x => GetObject(x) != null).ToList();
         }
 
         public void AddObjects(UssAdObject[] adObjects)

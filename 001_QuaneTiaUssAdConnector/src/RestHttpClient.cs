@@ -342,12 +342,11 @@ namespace QuaneTia.Uss.AdConnector
         private Token Authenticate(string username, string password)
         {
             var token = _tokenStore.GetToken(username);
-            // userChange means a stored token exists but must be renewed; only that case updates
-            // the store here. A brand-new token is returned unsaved and is saved later by
-            // GetDomains.
-            var userChange = token != null && token.ShouldRenew;
+            // Only a stored token that must be renewed is updated in the store here. A brand-new
+            // token is returned unsaved and is saved later by GetDomains.
+            var renew = token != null && token.ShouldRenew;
 
-            if (token == null || userChange)
+            if (token == null || renew)
             {
                 var response = ValidateUserAndGetToken(username, password);
                 if (response != null)
@@ -359,7 +358,7 @@ namespace QuaneTia.Uss.AdConnector
                     var expiration = DateTime.UtcNow + lifetime;
 
                     token = new Token(response.access_token, expiration);
-                    if (userChange)
+                    if (renew)
                     {
                         _tokenStore.UpdateToken(username, token);
                     }
@@ -400,10 +399,10 @@ namespace QuaneTia.Uss.AdConnector
 
             // Usernames match case-insensitively. Two configured accounts whose names differ only
             // in case would make ToDictionary throw.
-            Dictionary<string, AccountToken> dic = _settings.UssAccounts.Default.Token?
+            Dictionary<string, AccountToken> accounts = _settings.UssAccounts.Default.Token?
                 .Select(x => new AccountToken(x)).ToDictionary(x => x.UserName, StringComparer.OrdinalIgnoreCase);
 
-            if (dic != null && dic.TryGetValue(userName, out AccountToken account))
+            if (accounts != null && accounts.TryGetValue(userName, out AccountToken account))
             {
                 result = account.Password.ConvertToUnsecureString();
             }
@@ -574,9 +573,9 @@ namespace QuaneTia.Uss.AdConnector
                     PrepareRequest(api, domainId, urlSuffix, mediaType, objectContent, out content, out apiUrl);
                 }
 
-                HttpRequestMessage me = CreateRequestMessage(httpMethod, apiUrl, mediaType, token, content);
+                HttpRequestMessage requestMessage = CreateRequestMessage(httpMethod, apiUrl, mediaType, token, content);
 
-                response = _httpClient.SendAsync(me).ConfigureAwait(false).GetAwaiter().GetResult();
+                response = _httpClient.SendAsync(requestMessage).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             catch (AggregateException ae)
             {

@@ -100,17 +100,17 @@ namespace QuaneTia.Uss.AdConnector
             {
                 Initialize();
                 var stageStartTimestamp = DateTime.UtcNow;
-                SecureString[] token = _settings.UssAccounts.Default.Token;
+                SecureString[] tokens = _settings.UssAccounts.Default.Token;
                 // A missing token list is treated the same as an empty one, and both lead to the
                 // no-accounts warning.
-                AccountToken[] accountTokens = token?.Select(x => new AccountToken(x)).ToArray();
+                AccountToken[] accountTokens = tokens?.Select(x => new AccountToken(x)).ToArray();
                 var domainCollections = new Dictionary<string, DomainCollection>();
                 var accountIds = new Dictionary<string, long>();
                 if (accountTokens != null && accountTokens.Any())
                 {
-                    foreach (AccountToken token1 in accountTokens)
+                    foreach (AccountToken accountToken in accountTokens)
                     {
-                        string userName = token1.UserName;
+                        string userName = accountToken.UserName;
                         // An account stored twice under one user name is fetched once.
                         if (domainCollections.ContainsKey(userName))
                         {

@@ -104,7 +104,7 @@ namespace QuaneTia.Uss.AdConnector
         [Trace]
         private bool DoFullUpdate()
         {
-            var notLocked = false;
+            var syncDone = false;
 
             // We rely on class based filter only
             var ldapObjects = GetLdapObjects("(|(objectclass=organizationalUnit)(objectclass=person)(objectclass=group))");
@@ -128,7 +128,7 @@ namespace QuaneTia.Uss.AdConnector
                     // The return value decides whether Sync records the current USN, DC and
                     // invocation ID as the new baseline. A refused or unreachable lock therefore
                     // leaves the baseline unchanged, so the next run again needs a full sync.
-                    notLocked = true;
+                    syncDone = true;
                 }
                 else
                 {
@@ -141,7 +141,7 @@ namespace QuaneTia.Uss.AdConnector
             else // API Server Availability issue
                 _forceFullSyncOnErrorHandler.SetTrigger(false);
 
-            return notLocked;
+            return syncDone;
         }
 
         /// <summary>
@@ -241,9 +241,7 @@ namespace QuaneTia.Uss.AdConnector
         private bool IsOrganizationalUnit(UssAdObject adObject)
         {
             // An object counts as an OU when its ou attribute has a value, not by object class.
-            var isOUChecker = !StringUtil.IsNullOrEmpty(adObject.Ou);
-
-            return isOUChecker;
+            return !StringUtil.IsNullOrEmpty(adObject.Ou);
         }
 
         /// <summary>
@@ -609,7 +607,7 @@ namespace QuaneTia.Uss.AdConnector
             // The search always uses the shared _ldapConnection. The caller must be inside Sync's
             // using block.
             return _adHelper.LdapSearchEx(_ldapConnection, baseDn, filter, SearchScope.Subtree,
-                resultFilter => true,
+                attributes => true,
                 _adHelper.LdapSearchAttributesResultFull,
                 GetRelevantLdapAttributes(),
                 returnLinkRangeAttribute: true,
@@ -803,7 +801,7 @@ namespace QuaneTia.Uss.AdConnector
                 // The container counts as accessible only if the search returns at least one
                 // entry. A null result counts as not accessible.
                 isDeletedContainerAccessible = _adHelper.LdapSearchEx(connection, deletedObjectsContainer, "(objectclass=container)", SearchScope.Subtree,
-                resultFilter => true,
+                attributes => true,
                 _adHelper.LdapSearchAttributesResultFull,
                 new[] { "cn" },
                 returnLinkRangeAttribute: true,
@@ -825,7 +823,7 @@ namespace QuaneTia.Uss.AdConnector
                     _adHelper.LdapConnectionBind(connection);
 
                     var usersObjectsTmp = _adHelper.LdapSearchEx(connection, _adHelper.Credentials.UserName, "(distinguishedName=*)", SearchScope.Base,
-                        resultFilter => true,
+                        attributes => true,
                         _adHelper.LdapSearchAttributesResultFull,
                         GetRelevantLdapAttributes(),
                         returnLinkRangeAttribute: true);
@@ -966,7 +964,7 @@ namespace QuaneTia.Uss.AdConnector
                     // A base-scope search of the effective base DN, whose result is discarded. It
                     // only checks that the configured DN exists and is readable.
                     _adHelper.LdapSearchEx(connection, GetBaseDn(), "(|(objectclass=organizationalUnit)(objectclass=person)(objectclass=group))", SearchScope.Base,
-                        resultFilter => true,
+                        attributes => true,
                         _adHelper.LdapSearchAttributesResultFull,
                         new[] { "distinguishedName" },
                         returnLinkRangeAttribute: true);
@@ -1010,8 +1008,7 @@ namespace QuaneTia.Uss.AdConnector
                     return false;
                 }
 
-                var domainControllerData = domainControllerDatas as IDomainControllerData[] ?? domainControllerDatas.ToArray();
-                foreach (var dc in domainControllerData)
+                foreach (var dc in domainControllerDatas)
                 {
                     Trace.Info(() => "DC found:" + dc.DsServerName);
                     _domainData.AddDomainController(dc);

@@ -19,7 +19,7 @@ namespace QuaneTia.Uss.AdConnector.WcfInterface
   internal class WcfAdConnectorCommunication : IAdConnectorCommunication
   {
     private const string SUCCESS = "SUCCESS";
-    private const string SUPPPRESSED = "REQUEST SUPPRESSED";
+    private const string SUPPRESSED = "REQUEST SUPPRESSED";
     private const string ERROR = "ERROR";
 
     public static IRestHttpClient RestHttpClient { get; set; }
@@ -50,7 +50,7 @@ namespace QuaneTia.Uss.AdConnector.WcfInterface
         SyncDomainsManager.DoSyncDomains(null, out processed);
         // A sync that did not run is reported as suppressed rather than as an error; ERROR is kept
         // for a missing sync manager.
-        return processed ? WcfAdConnectorCommunication.SUCCESS : WcfAdConnectorCommunication.SUPPPRESSED;
+        return processed ? WcfAdConnectorCommunication.SUCCESS : WcfAdConnectorCommunication.SUPPRESSED;
       }
       return WcfAdConnectorCommunication.ERROR;
     }
@@ -69,13 +69,13 @@ namespace QuaneTia.Uss.AdConnector.WcfInterface
           // The account id is stringified to match the keys in the account-domains settings; a
           // null id becomes an empty string key.
           var accountId = SyncDomainsManager.GetAccountId(userName);
-          var str = accountId.ToString();
+          var accountKey = accountId.ToString();
           var settings = new UssAccountDomainsSettings();
           string[] excludeDomainIds = null;
-          if (settings.AccountNames.HasItem(str))
+          if (settings.AccountNames.HasItem(accountKey))
           {
-            if (!settings.AccountNames[str].SyncAllDomains)
-              excludeDomainIds = settings.AccountNames[str].Domains;
+            if (!settings.AccountNames[accountKey].SyncAllDomains)
+              excludeDomainIds = settings.AccountNames[accountKey].Domains;
           }
 
           // When the account has settings that do not sync all domains, the listed domain ids are
