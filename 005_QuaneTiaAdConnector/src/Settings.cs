@@ -1,6 +1,7 @@
 using System;
 using System.Security;
 using System.Linq.Expressions;
+using QuaneTia.CommonUtils.Constants;
 using QuaneTia.CommonUtils.Pattern;
 using QuaneTia.CommonUtils.RegistryUtils;
 
@@ -53,11 +54,11 @@ namespace QuaneTia.AdConnector
             _syncPushDomains = RegistryAccess.Instance.GetBool(@"SOFTWARE\QUANETIA\USS\AdConnect", "SyncPushDomains", true);
             SetPropertyMetadata(x => x.SyncPushDomains, new SettingMetadata<bool>("", "", true));
 
-            _lDAPPort = RegistryAccess.Instance.GetDword(@"SOFTWARE\QUANETIA\USS\AdConnect", "LDAPPort", 389);
-            SetPropertyMetadata(x => x.LDAPPort, new SettingMetadata<int>("", "", 389));
+            _ldapPort = RegistryAccess.Instance.GetDword(@"SOFTWARE\QUANETIA\USS\AdConnect", "LDAPPort", AdConstants.LDAP_PORT);
+            SetPropertyMetadata(x => x.LDAPPort, new SettingMetadata<int>("", "", AdConstants.LDAP_PORT));
 
-            _lDAPSPort = RegistryAccess.Instance.GetDword(@"SOFTWARE\QUANETIA\USS\AdConnect", "LDAPSPort", 636);
-            SetPropertyMetadata(x => x.LDAPSPort, new SettingMetadata<int>("", "", 636));
+            _ldapsPort = RegistryAccess.Instance.GetDword(@"SOFTWARE\QUANETIA\USS\AdConnect", "LDAPSPort", AdConstants.LDAPS_PORT);
+            SetPropertyMetadata(x => x.LDAPSPort, new SettingMetadata<int>("", "", AdConstants.LDAPS_PORT));
 
             _tokenRenewalBuffer = RegistryAccess.Instance.GetTimeSpan(@"SOFTWARE\QUANETIA\USS\AdConnect", "TokenRenewalBuffer",
                                                                               RegistryAccess.Instance.IntToTimeSpan(40, "m"),
@@ -65,7 +66,7 @@ namespace QuaneTia.AdConnector
                                                                               RegistryAccess.Instance.IntToTimeSpan(1, "s"));
             SetPropertyMetadata(x => x.TokenRenewalBuffer, new SettingMetadata<TimeSpan>("", "", RegistryAccess.Instance.IntToTimeSpan(40, "m"), RegistryAccess.Instance.IntToTimeSpan(1, "s")));
 
-            _lDAPTimeout = RegistryAccess.Instance.GetTimeSpan(@"SOFTWARE\QUANETIA\USS\AdConnect", "LDAPTimeout",
+            _ldapTimeout = RegistryAccess.Instance.GetTimeSpan(@"SOFTWARE\QUANETIA\USS\AdConnect", "LDAPTimeout",
                                                                              RegistryAccess.Instance.IntToTimeSpan(30, "s"), "s");
             SetPropertyMetadata(x => x.LDAPTimeout, new SettingMetadata<TimeSpan>("", "", RegistryAccess.Instance.IntToTimeSpan(30, "s")));
 
@@ -104,10 +105,10 @@ namespace QuaneTia.AdConnector
 
         private int _maxNumberOfSyncThreads;
         private bool _syncPushDomains;
-        private int _lDAPPort;
-        private int _lDAPSPort;
+        private int _ldapPort;
+        private int _ldapsPort;
         private TimeSpan _tokenRenewalBuffer;
-        private TimeSpan _lDAPTimeout;
+        private TimeSpan _ldapTimeout;
         private TimeSpan _initialFullSyncIntervalAfterError;
         private SettingsGroup<UssAccountDefaultGroupSettings, UssAccountSpecificGroupSettings, UssAccountSpecificGroupSettings, IUssAccountDefaultGroupSettings, IUssAccountSpecificGroupSettings, IUssAccountBaseGroupSettings, IUssAccountSpecificGroupSettings> _ussAccount;
         #endregion
@@ -118,13 +119,13 @@ namespace QuaneTia.AdConnector
 
         public bool SyncPushDomains { get { return _syncPushDomains; } }
 
-        public int LDAPPort { get { return _lDAPPort; } }
+        public int LDAPPort { get { return _ldapPort; } }
 
-        public int LDAPSPort { get { return _lDAPSPort; } }
+        public int LDAPSPort { get { return _ldapsPort; } }
 
         public TimeSpan TokenRenewalBuffer { get { return _tokenRenewalBuffer; } }
 
-        public TimeSpan LDAPTimeout { get { return _lDAPTimeout; } }
+        public TimeSpan LDAPTimeout { get { return _ldapTimeout; } }
 
         public TimeSpan InitialFullSyncIntervalAfterError { get { return _initialFullSyncIntervalAfterError; } }
 
@@ -150,17 +151,17 @@ namespace QuaneTia.AdConnector
     {
         public InstanceSettings()
         {
-            _uSS = new USSSettings();
+            _uss = new USSSettings();
             _ussAccountDomains = new UssAccountDomainsSettings();
         }
 
         #region Private Fields
 
-        private IUSSSettings _uSS;
+        private IUSSSettings _uss;
         private IUssAccountDomainsSettings _ussAccountDomains;
         #endregion
 
-        public IUSSSettings USS { get { return _uSS; } }
+        public IUSSSettings USS { get { return _uss; } }
 
         public IUssAccountDomainsSettings UssAccountDomains { get { return _ussAccountDomains; } }
     }

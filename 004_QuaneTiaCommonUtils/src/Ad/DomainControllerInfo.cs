@@ -12,12 +12,11 @@ namespace QuaneTia.CommonUtils.Ad
     public class DomainControllerInfo : IDomainControllerInfo
     {
         /// <summary>
-        /// The second argument is stored as DNSHostName, and that value later becomes the
-        /// controller's Fqdn.
+        /// The DNS host name later becomes the controller's Fqdn.
         /// </summary>
-        public DomainControllerInfo(string defaultNamingContext, string netbios)
+        public DomainControllerInfo(string defaultNamingContext, string dnsHostName)
         {
-            DNSHostName = netbios;
+            DNSHostName = dnsHostName;
             DefaultNamingContext = defaultNamingContext;
         }
 

@@ -44,7 +44,7 @@ namespace QuaneTia.CommonUtils.Crypto
                 previous = value;
             }
 
-            return (short)result;
+            return result;
         }
 
         private const string Separator = "\n####\n";
