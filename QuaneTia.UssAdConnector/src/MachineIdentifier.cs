@@ -52,7 +52,7 @@ namespace QuaneTia.Uss.AdConnector
 
 
             // Разделитель
-            const string keyValuesDelimeter = "_";
+            const string keyValuesDelimiter = "_";
 
             // Дата-время установки ОС
             object installTime;
@@ -64,7 +64,7 @@ namespace QuaneTia.Uss.AdConnector
             // The format yields ProductId_InstallDate_InstallTime. Changing the order, the
             // delimiter or any part gives every machine a different fingerprint. A missing
             // InstallTime value formats as 0, and an unopenable key formats as an empty string.
-            return GetHashString(string.Format("{0}{1}{2}{1}{3}", firstSeedPart, keyValuesDelimeter, secondSeedPart,
+            return GetHashString(string.Format("{0}{1}{2}{1}{3}", firstSeedPart, keyValuesDelimiter, secondSeedPart,
                 installTime));
         }
 

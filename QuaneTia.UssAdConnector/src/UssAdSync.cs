@@ -34,7 +34,7 @@ namespace QuaneTia.Uss.AdConnector
         private bool _syncInProgressLocal;
         private bool _syncInProgressInApi;
         private bool _initialized;
-    private bool _isServiceStarting;
+        private bool _isServiceStarting;
         private readonly string _accountName;
         private readonly IRestHttpClient _restHttpClient;
         private readonly AdObjectCache _adObjectCache;
@@ -152,13 +152,13 @@ namespace QuaneTia.Uss.AdConnector
         {
             // We use USN to fetch relevant objects first,
             // then filter those out with ou, user, group
-            var objectsTmp = GetLdapObjects(string.Format("(&(|(objectclass=organizationalUnit)(objectclass=person)(objectclass=group))(uSNChanged>={0}))", _previousUsn + 1),
+            var changedObjects = GetLdapObjects(string.Format("(&(|(objectclass=organizationalUnit)(objectclass=person)(objectclass=group))(uSNChanged>={0}))", _previousUsn + 1),
                                             AdUtils.GetDomainDistinguishedName(GetBaseDn()), false);
 
             // Tombstones live under CN=Deleted Objects and are returned only with searchDeleted
             // set. They are converted without group member lookup, because only their identity is
             // needed for deletion.
-            var deletedObjectsTmp = GetLdapObjects(string.Format("(&(|(objectclass=organizationalUnit)(objectclass=person)(objectclass=group))(uSNChanged>={0})(isDeleted=TRUE))",
+            var deletedObjects = GetLdapObjects(string.Format("(&(|(objectclass=organizationalUnit)(objectclass=person)(objectclass=group))(uSNChanged>={0})(isDeleted=TRUE))",
                 _previousUsn + 1), "CN=Deleted Objects," + AdUtils.GetDomainDistinguishedName(GetBaseDn()), true);
 
             List<UssAdObject> objectsToAddOrModify;
@@ -166,10 +166,10 @@ namespace QuaneTia.Uss.AdConnector
 
             // Changed objects found outside the base DN are treated as deletions. This handles an
             // object moved out of the synced subtree, which looks like a change, not a delete.
-            GetRelevantObjects(ConvertToUssAdObject(objectsTmp, true), out objectsToAddOrModify, out objectsToDelete);
+            GetRelevantObjects(ConvertToUssAdObject(changedObjects, true), out objectsToAddOrModify, out objectsToDelete);
             // Tombstones are appended after the out-of-scope objects, so one list carries both
             // kinds of removal.
-            objectsToDelete.AddRange(ConvertToUssAdObject(deletedObjectsTmp, false));
+            objectsToDelete.AddRange(ConvertToUssAdObject(deletedObjects, false));
 
             _collectingFinishTime = DateTime.UtcNow;
 
@@ -579,15 +579,15 @@ namespace QuaneTia.Uss.AdConnector
                     "initials","middleName","sn"
                 });
 
-    // User can configure these two attributes by regarding them optional.
-    // Check for their fully property initialization before inclusion
-    if (!StringUtil.IsNullOrEmpty(Domain.PhoneNumberDefaultPrefix) && !StringUtil.IsNullOrEmpty(Domain.LdapAttributePhoneNumber))
-    {
-        relevantLdapAttributes.Add(Domain.LdapAttributePhoneNumber);
-    }
+            // User can configure these two attributes by regarding them optional.
+            // Check for their fully property initialization before inclusion
+            if (!StringUtil.IsNullOrEmpty(Domain.PhoneNumberDefaultPrefix) && !StringUtil.IsNullOrEmpty(Domain.LdapAttributePhoneNumber))
+            {
+                relevantLdapAttributes.Add(Domain.LdapAttributePhoneNumber);
+            }
 
-   // The email attribute is added whenever it is non-null, even if empty.
-   if (Domain.LdapAttributeEmail != null) relevantLdapAttributes.Add(Domain.LdapAttributeEmail);
+            // The email attribute is added whenever it is non-null, even if empty.
+            if (Domain.LdapAttributeEmail != null) relevantLdapAttributes.Add(Domain.LdapAttributeEmail);
 
             Trace.Debug(() => "Relevant Attributes: " + StringUtil.Flatten(relevantLdapAttributes, ", "));
 
@@ -822,14 +822,14 @@ namespace QuaneTia.Uss.AdConnector
                 {
                     _adHelper.LdapConnectionBind(connection);
 
-                    var usersObjectsTmp = _adHelper.LdapSearchEx(connection, _adHelper.Credentials.UserName, "(distinguishedName=*)", SearchScope.Base,
+                    var userEntries = _adHelper.LdapSearchEx(connection, _adHelper.Credentials.UserName, "(distinguishedName=*)", SearchScope.Base,
                         attributes => true,
                         _adHelper.LdapSearchAttributesResultFull,
                         GetRelevantLdapAttributes(),
                         returnLinkRangeAttribute: true);
 
                     // Member lookup is off because _ldapConnection is not open during Init.
-                    var user = ConvertToUssAdObject(usersObjectsTmp, false);
+                    var user = ConvertToUssAdObject(userEntries, false);
                     if (user.Any())
                     {
                         _adHelper.ServiceUser = user[0].UserPrincipalName;

@@ -7,9 +7,9 @@ namespace QuaneTia.CommonUtils.Enum
         /// <summary>
         /// Returns display name of protocol
         /// </summary>
-        public static string DisplayName(this AdProtocol adp)
+        public static string DisplayName(this AdProtocol protocol)
         {
-            switch (adp)
+            switch (protocol)
             {
                 case AdProtocol.LDAP:
                     return "LDAP";

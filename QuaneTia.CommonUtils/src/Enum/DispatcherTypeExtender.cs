@@ -9,9 +9,9 @@ namespace QuaneTia.CommonUtils.Enum
         private const string EmailConnector = "Email connector";
         private const string DispatchConnector = "Dispatch connector";
 
-        public static string DisplayName(this DispatcherType dt, bool lowerCase = false, bool isModem = false)
+        public static string DisplayName(this DispatcherType dispatcherType, bool lowerCase = false, bool isModem = false)
         {
-            switch (dt)
+            switch (dispatcherType)
             {
                 case DispatcherType.Modem:
                     var name = isModem ? Modem : ModemGroup;

@@ -4,9 +4,9 @@ namespace QuaneTia.CommonUtils.Enum
 {
     public static class QueueItemStatusExtender
     {
-        public static string DisplayName(this QueueItemStatus dht)
+        public static string DisplayName(this QueueItemStatus status)
         {
-            switch (dht)
+            switch (status)
             {
                 case QueueItemStatus.None:
                     return "None";

@@ -46,12 +46,12 @@ namespace QuaneTia.Uss.AdConnector.Logging
             // targets keep working; otherwise this becomes the whole configuration.
             if (LogManager.Configuration == null)
             {
-                var c = new LoggingConfiguration();
-                c.AddTarget(target);
+                var config = new LoggingConfiguration();
+                config.AddTarget(target);
                 var rule = new LoggingRule("AdConnectEventLog", LogLevel.Trace, target);
-                c.LoggingRules.Add(rule);
+                config.LoggingRules.Add(rule);
 
-                LogManager.Configuration = c;
+                LogManager.Configuration = config;
                 // Loggers created earlier only see the new rule after they are reconfigured.
                 LogManager.ReconfigExistingLoggers();
             }

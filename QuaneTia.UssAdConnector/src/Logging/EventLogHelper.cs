@@ -334,14 +334,14 @@ namespace QuaneTia.Uss.AdConnector.Logging
         /// </summary>
         internal void NoAccountsWarning(string message = "")
         {
-            string m = new EventLogFormatter.EventLogFormatter()
+            string text = new EventLogFormatter.EventLogFormatter()
                 .Section(Event, s => s.Value(Type, Warning))
                 .Section(ErrorMessage, s =>
                     s.Text(string.IsNullOrWhiteSpace(message)
                         ? "No USS account has been specified. Please start the AD Connect Setup Tool and enter credentials for at least one USS account."
                         : message)).ToString();
 
-            _nLogger.WriteWarning(EventId.NoAccountsWarning, m);
+            _nLogger.WriteWarning(EventId.NoAccountsWarning, text);
         }
 
         internal void AuthenticationWarning(string accountAdminName)
