@@ -66,10 +66,9 @@ namespace QuaneTia.Uss.AdConnectorSetupTool.Model
 
 			// Deferred query over the cache; a later reload or change alters what an unread result
 			// yields.
-			var result = _accounts.Select(
+			return _accounts.Select(
 				x =>
 				new UssAccount { Name = x.Key, Password = x.Value.Password, AccountId = x.Value.AccountId });
-			return result;
 		}
 
 		/// <summary>
