@@ -44,8 +44,8 @@ namespace QuaneTia.Uss.AdConnectorSetupTool.WcfInterface
                 Trace.Error(ex.Message);
                 // A fault with code name AuthenticationException is rethrown at once, since
                 // reconnecting would not change rejected credentials.
-                var e = ex as FaultException;
-                if (e != null && e.Code.Name == "AuthenticationException")
+                var faultEx = ex as FaultException;
+                if (faultEx != null && faultEx.Code.Name == "AuthenticationException")
                 {
                     throw;
                 }
