@@ -191,7 +191,9 @@ namespace QuaneTia.Tests.UssAdConnector
                 {
                     foreach (var status in statuses)
                     {
-                        var context = _listener.GetContext();
+                        HttpListenerContext context;
+                        try { context = _listener.GetContext(); }
+                        catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException) { return; } // closed before the client used every status
                         Interlocked.Increment(ref Requests);
                         context.Response.StatusCode = status;
                         var body = System.Text.Encoding.UTF8.GetBytes("\"OK\"");
